@@ -5,8 +5,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
@@ -65,7 +63,7 @@ public sealed class Plugin : BaseUnityPlugin
         }
         catch (Exception error)
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Guid);
             HudIcons.Dispose();
             Logger.LogError("Could not install game hooks; plugin disabled: " + error);
             // Disabling stops Unity from calling this plugin's update methods after a failed load.
@@ -90,7 +88,7 @@ public sealed class Plugin : BaseUnityPlugin
             if (pose != null) UnityEngine.Object.Destroy(pose);
         }
 
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(Guid);
         HudIcons.Dispose();
     }
 }
