@@ -37,7 +37,7 @@ string Panel(string name) => Hud.instance.m_rootObject.transform.Find("GetUpUCow
 Console.WriteLine($"Holding Use: the HUD reads \"{Panel("Title")}\" for {Panel("Context")}, revive {Panel("Progress")}.");
 while (friend.GetHealth() <= 1f) Frames(0.05f);
 ZInput.SetButton("Use", false);
-Console.WriteLine($"Bjorn is revived: health {friend.GetHealth()} of {friend.GetMaxHealth()}, speed {friend.m_speed} m/s.");
+Console.WriteLine($"Bjorn is revived: health {friend.GetHealth():0.#} of {friend.GetMaxHealth()}, speed {friend.m_speed} m/s.");
 
 friend.Damage(new HitData { m_damage = 100f });
 Frames(0.2f);
@@ -47,4 +47,5 @@ Console.WriteLine($"Bjorn bled out: dead {friend.IsDead()}, health {friend.GetHe
 
 UnityEngine.Object.Destroy(pluginObject);
 Frames(0.05f);
-Console.WriteLine($"The plugin is unloaded: Bjorn's downed state removed {friend.GetComponent<DownedPlayer>() == null}.");
+Console.WriteLine($"The plugin is unloaded: patches left {HarmonyLib.Harmony.HasAnyPatches(Plugin.Guid)}, " +
+    $"Bjorn's downed state removed {friend.GetComponent<DownedPlayer>() == null}.");
