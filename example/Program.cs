@@ -16,7 +16,7 @@ Player local = StubWorld.SpawnPlayer("Astrid", new Vector3(0f, 0f, -6f));
 Player friend = StubWorld.SpawnPlayer("Bjorn", Vector3.zero);
 Player.m_localPlayer = local;
 MonsterAI monster = StubWorld.SpawnMonster("Greydwarf", new Vector3(4f, 0f, 4f));
-float Frames(float seconds) { for (float t = 0f; t < seconds; t += 0.05f) PlayerLoop.RunFrame(0.05f); return seconds; }
+void Frames(float seconds) { for (float t = 0f; t < seconds; t += 0.05f) PlayerLoop.RunFrame(0.05f); }
 Frames(0.5f);
 Console.WriteLine($"The greydwarf targets {monster.GetTargetCreature()?.name ?? "nobody"}.");
 

@@ -123,7 +123,7 @@ namespace UnityEngine
             if (r.sqrMagnitude < 1e-12f) return FromToRotation(Vector3.forward, f);
             Vector3 u = Vector3.Cross(f, r);
             var basis = new System.Numerics.Matrix4x4(r.x, r.y, r.z, 0f, u.x, u.y, u.z, 0f, f.x, f.y, f.z, 0f, 0f, 0f, 0f, 1f);
-            return new(NQuaternion.CreateFromRotationMatrix(basis));
+            return FromMatrix(basis);
         }
 
         internal static Quaternion FromMatrix(System.Numerics.Matrix4x4 m) => new(NQuaternion.CreateFromRotationMatrix(m));
