@@ -163,7 +163,7 @@ public sealed class RescueInput : MonoBehaviour
         if (view == null || !view.IsValid()) return;
         // Sent to the client owning the downed player, which alone decides the revive.
         target.View.InvokeRPC(target.View.GetZDO().GetOwner(),
-            "com.qualalin.getupucoward.rescue.v1", view.GetZDO().m_uid, episode, action);
+            DownedPlayer.RpcName, view.GetZDO().m_uid, episode, action);
     }
 
     /// <summary>
