@@ -70,8 +70,8 @@ public sealed class CrawlPose : MonoBehaviour
     private bool Setup()
     {
         animator = GameAccess.Animator(state.Player);
-        if (animator == null || !animator.isHuman || animator.transform == base.transform ||
-            !animator.transform.IsChildOf(base.transform))
+        if (animator == null || !animator.isHuman || animator.transform == transform ||
+            !animator.transform.IsChildOf(transform))
         {
             if (!warned)
             {
@@ -114,8 +114,8 @@ public sealed class CrawlPose : MonoBehaviour
         inputRot = new Quaternion[bones.Length];
         inputPos = new Vector3[bones.Length];
         CacheReferencePose();
-        restorer = base.gameObject.GetComponent<CrawlPoseRestore>() ??
-            base.gameObject.AddComponent<CrawlPoseRestore>();
+        restorer = gameObject.GetComponent<CrawlPoseRestore>() ??
+            gameObject.AddComponent<CrawlPoseRestore>();
         restorer.Initialize(this);
         ready = true;
         return true;
@@ -213,12 +213,12 @@ public sealed class CrawlPose : MonoBehaviour
     private void AddLimb(
         HumanBodyBones upper, HumanBodyBones lower, HumanBodyBones end, bool arm, float side)
     {
-        Transform a = animator.GetBoneTransform(upper);
-        Transform b = animator.GetBoneTransform(lower);
-        Transform t = animator.GetBoneTransform(end);
-        if (a != null && b != null && t != null) limbs.Add(new Limb
+        Transform upperBone = animator.GetBoneTransform(upper);
+        Transform lowerBone = animator.GetBoneTransform(lower);
+        Transform endBone = animator.GetBoneTransform(end);
+        if (upperBone != null && lowerBone != null && endBone != null) limbs.Add(new Limb
         {
-            Upper = a, Lower = b, End = t, Arm = arm, Side = side
+            Upper = upperBone, Lower = lowerBone, End = endBone, Arm = arm, Side = side
         });
     }
 
@@ -243,7 +243,7 @@ public sealed class CrawlPose : MonoBehaviour
         // bones untouched.
         if (weight <= 0f)
         {
-            lastPosition = base.transform.position;
+            lastPosition = transform.position;
             return;
         }
 
@@ -254,21 +254,21 @@ public sealed class CrawlPose : MonoBehaviour
             inputRot[i] = bones[i].localRotation;
             inputPos[i] = bones[i].localPosition;
         }
-        Vector3 up = Vector3.up, surfaceForward = base.transform.forward, surfaceRight = base.transform.right;
-        Vector3 motion = Vector3.ProjectOnPlane(base.transform.position - lastPosition, up);
+        Vector3 up = Vector3.up, surfaceForward = transform.forward, surfaceRight = transform.right;
+        Vector3 displacement = Vector3.ProjectOnPlane(transform.position - lastPosition, up);
         // The per-frame distance is capped at twice the configured crawl distance for this frame,
         // so a teleport or snap doesn't spin the phase; deltaTime is floored at 0.01 s.
-        float speed = Mathf.Min(
-            motion.magnitude, Plugin.CrawlSpeed.Value * Mathf.Max(Time.deltaTime, 0.01f) * 2f);
-        lastPosition = base.transform.position;
-        float moveDirection = Vector3.Dot(motion, surfaceForward) < -0.001f ? -1f : 1f;
+        float distance = Mathf.Min(
+            displacement.magnitude, Plugin.CrawlSpeed.Value * Mathf.Max(Time.deltaTime, 0.01f) * 2f);
+        lastPosition = transform.position;
+        float moveDirection = Vector3.Dot(displacement, surfaceForward) < -0.001f ? -1f : 1f;
         travelDirection = Mathf.MoveTowards(travelDirection, moveDirection, Time.deltaTime * 6f);
         // Phase advances 5.7 radians per metre travelled, and runs backwards while crawling in
         // reverse.
-        phase = Mathf.Repeat(phase + speed * 5.7f * travelDirection, Mathf.PI * 2f);
-        this.motion = Mathf.MoveTowards(this.motion, speed > 0.001f ? 1f : 0f, Time.deltaTime * 5f);
+        phase = Mathf.Repeat(phase + distance * 5.7f * travelDirection, Mathf.PI * 2f);
+        motion = Mathf.MoveTowards(motion, distance > 0.001f ? 1f : 0f, Time.deltaTime * 5f);
 
-        Vector3 hipsGround = Ground(base.transform.position + up * 0.8f, out Vector3 surfaceNormal);
+        Vector3 hipsGround = Ground(transform.position + up * 0.8f, out Vector3 surfaceNormal);
         // The ground normal is limited to 0.61 rad (35°) from vertical, so steep hits don't tip
         // the body over.
         surfaceNormal = Vector3.RotateTowards(up, surfaceNormal, maxRadiansDelta: 0.61086524f, 0f);
@@ -278,10 +278,10 @@ public sealed class CrawlPose : MonoBehaviour
         // The vertical offset to the hit below the hips is clamped to -0.55..0.5 m before
         // smoothing.
         groundOffset = Mathf.Lerp(
-            groundOffset, Mathf.Clamp(hipsGround.y - base.transform.position.y, -0.55f, 0.5f), smoothing);
+            groundOffset, Mathf.Clamp(hipsGround.y - transform.position.y, -0.55f, 0.5f), smoothing);
         surfaceNormal = groundNormal;
 
-        Vector3 hipsPosition = base.transform.position + up * groundOffset;
+        Vector3 hipsPosition = transform.position + up * groundOffset;
         Quaternion align = Quaternion.FromToRotation(up, surfaceNormal);
         Vector3 forward = align * surfaceForward, right = align * surfaceRight;
 
@@ -290,12 +290,12 @@ public sealed class CrawlPose : MonoBehaviour
             bones[i].localRotation = Quaternion.Slerp(bones[i].localRotation, referenceRot[i], weight);
         }
         Transform container = animator.transform;
-        float wag = Mathf.Sin(phase) * this.motion;
+        float wag = Mathf.Sin(phase) * motion;
         Quaternion target = Quaternion.AngleAxis(wag * 2f, forward) *
             Quaternion.LookRotation(forward, surfaceNormal) * Quaternion.Euler(88f, 0f, 0f);
         container.rotation = Quaternion.Slerp(container.rotation, target, weight);
         Vector3 hipsTarget = hipsPosition +
-            surfaceNormal * ((0.18f + Mathf.Sin(phase * 2f) * 0.008f * this.motion) * bodyScale) +
+            surfaceNormal * ((0.18f + Mathf.Sin(phase * 2f) * 0.008f * motion) * bodyScale) +
             right * (wag * 0.012f * bodyScale);
         container.position += (hipsTarget - hips.position) * weight;
 
@@ -310,25 +310,25 @@ public sealed class CrawlPose : MonoBehaviour
         {
             // Arms and legs are half a cycle apart and so are the two sides, so diagonal pairs
             // move together, as in a trot.
-            float a = phase + (limb.Side < 0f ? Mathf.PI : 0f) + (limb.Arm ? 0f : Mathf.PI);
-            float stride = Mathf.Sin(a) * this.motion;
+            float limbPhase = phase + (limb.Side < 0f ? Mathf.PI : 0f) + (limb.Arm ? 0f : Mathf.PI);
+            float stride = Mathf.Sin(limbPhase) * motion;
             float reach = Vector3.Distance(limb.Upper.position, limb.Lower.position) +
                 Vector3.Distance(limb.Lower.position, limb.End.position);
             // Arms reach 0.42 of their length forward and legs trail 0.86 backward, and stride
             // swings each around that.
-            float verticalAmount = limb.Arm ? 0.42f + stride * 0.2f : -0.86f + stride * 0.13f;
-            Vector3 goal = limb.Upper.position + forward * (reach * verticalAmount) +
+            float forwardAmount = limb.Arm ? 0.42f + stride * 0.2f : -0.86f + stride * 0.13f;
+            Vector3 goal = limb.Upper.position + forward * (reach * forwardAmount) +
                 right * (limb.Side * (limb.Arm ? 0.06f : 0.11f) * bodyScale);
-            Vector3 groundSample = Ground(goal + surfaceNormal * 0.7f, out Vector3 ground, out Transform surface);
+            Vector3 groundSample = Ground(goal + surfaceNormal * 0.7f, out Vector3 sampleNormal, out Transform surface);
             float footLift = (limb.Arm ? 0.055f : 0.065f) * bodyScale;
-            goal = groundSample + ground * footLift;
+            goal = groundSample + sampleNormal * footLift;
             // Lift through the forward swing so the limb clears the sampled ground.
-            float swing = Mathf.Cos(a) * travelDirection;
-            float support = Mathf.Max(0f, swing) * this.motion;
+            float swing = Mathf.Cos(limbPhase) * travelDirection;
+            float support = Mathf.Max(0f, swing) * motion;
             goal += surfaceNormal * (support * (limb.Arm ? 0.065f : 0.045f) * bodyScale);
 
             // Only a limb in its backward stroke plants; any other phase releases it.
-            if (swing < 0f && this.motion > 0.05f)
+            if (swing < 0f && motion > 0.05f)
             {
                 // Plant during backward support and release once the contact slips too far.
                 if (!limb.Planted)
@@ -344,7 +344,7 @@ public sealed class CrawlPose : MonoBehaviour
                 // The pin eases off between 0.18 and 0.34 of slip per body scale and is dropped
                 // past 0.35, so the next stroke plants a fresh contact.
                 float release = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.18f, 0.34f, slip));
-                float pinWeight = Mathf.SmoothStep(0f, 1f, -swing * 4f) * this.motion * (1f - release);
+                float pinWeight = Mathf.SmoothStep(0f, 1f, -swing * 4f) * motion * (1f - release);
                 goal = Vector3.Lerp(goal, previous, pinWeight);
                 if (slip > 0.35f) limb.Planted = false;
             }
@@ -403,7 +403,7 @@ public sealed class CrawlPose : MonoBehaviour
         if (patient != null)
         {
             Vector3 toPatient = Vector3.ProjectOnPlane(
-                patient.transform.position - base.transform.position, Vector3.up);
+                patient.transform.position - transform.position, Vector3.up);
             if (toPatient.sqrMagnitude > 0.0001f) assistDirection = toPatient.normalized;
             assistContact = patient.transform.position + patient.transform.forward * 0.35f + Vector3.up * 0.32f;
         }
@@ -421,7 +421,7 @@ public sealed class CrawlPose : MonoBehaviour
         // Resetting the crawl weight means a rescuer who is downed later fades into the crawl from
         // zero.
         weight = 0f;
-        lastPosition = base.transform.position;
+        lastPosition = transform.position;
         for (int i = 0; i < bones.Length; i++)
         {
             inputRot[i] = bones[i].localRotation;
@@ -438,7 +438,7 @@ public sealed class CrawlPose : MonoBehaviour
         for (int i = 1; i < bones.Length; i++) bones[i].localRotation = referenceRot[i];
 
         Vector3 up = Vector3.up;
-        Ground(base.transform.position + up * 0.8f, out Vector3 normal);
+        Ground(transform.position + up * 0.8f, out Vector3 normal);
         normal = Vector3.RotateTowards(up, normal, 30f * Mathf.Deg2Rad, 0f);
         Vector3 forward = Vector3.ProjectOnPlane(assistDirection, normal).normalized;
         Vector3 right = Vector3.Cross(normal, forward).normalized;
@@ -448,7 +448,7 @@ public sealed class CrawlPose : MonoBehaviour
         // The left leg kneels with its foot on the ground, so its upper leg length is the height
         // from that foot to the hip joint.
         float stance = Vector3.Distance(leftRear.Upper.position, leftRear.Lower.position);
-        Vector3 rearFootGoal = base.transform.position - forward * (0.04f * bodyScale) - right * (0.13f * bodyScale);
+        Vector3 rearFootGoal = transform.position - forward * (0.04f * bodyScale) - right * (0.13f * bodyScale);
         Vector3 rearFootGround = Ground(rearFootGoal + up * 0.8f, out _) + normal * (0.055f * bodyScale);
         // The hips move so the left hip sits one thigh length above the planted foot, which places
         // the knee on the ground.
@@ -489,9 +489,8 @@ public sealed class CrawlPose : MonoBehaviour
             if (limb.OrientEnd)
             {
                 bool rear = !limb.Arm && limb.Side < 0f;
-                Quaternion pad = Quaternion.LookRotation(rear ? -forward : forward, rear ? -normal : normal)
+                limb.End.rotation = Quaternion.LookRotation(rear ? -forward : forward, rear ? -normal : normal)
                     * limb.EndFrameOffset;
-                limb.End.rotation = pad;
             }
             // The solved end positions are kept so the second pass can move each limb from its
             // animated position to this goal.
@@ -501,8 +500,7 @@ public sealed class CrawlPose : MonoBehaviour
         }
 
         // Blend the solved pose over the animator's pose by the current assist intensity.
-        float t = assistWeight;
-        float influence = Mathf.SmoothStep(0f, 1f, t);
+        float influence = Mathf.SmoothStep(0f, 1f, assistWeight);
         // Index 0 is blended too, so the container's placement also fades in with the assist
         // weight.
         for (int i = 0; i < bones.Length; i++)
@@ -514,8 +512,8 @@ public sealed class CrawlPose : MonoBehaviour
         foreach (Limb limb in limbs)
         {
             float handoff = limb.Arm
-                ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.18f, 1f, t))
-                : Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.8f, t));
+                ? Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.18f, 1f, assistWeight))
+                : Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.8f, assistWeight));
             Vector3 goal = Vector3.Lerp(limb.InputEnd, limb.AssistGoal, handoff);
             // The sine arc is zero at both ends of the handoff and peaks at 5.5 cm times body
             // scale halfway.
@@ -579,7 +577,7 @@ public sealed class CrawlPose : MonoBehaviour
         surface = null;
         // With no hit, the point falls back to the player's own height below the origin and the
         // normal stays up.
-        Vector3 point = new(origin.x, base.transform.position.y, origin.z);
+        Vector3 point = new(origin.x, transform.position.y, origin.z);
         float nearest = float.MaxValue;
         foreach (RaycastHit hit in Physics.RaycastAll(origin, Vector3.down, 2.5f, GroundMask,
                      QueryTriggerInteraction.Ignore))
