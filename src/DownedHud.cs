@@ -74,7 +74,7 @@ namespace GetUpUCoward
             group.interactable = false;
             // The panel never takes clicks, so it cannot steal input from the game HUD underneath.
             group.blocksRaycasts = false;
-            Picture("ImageGen frame", panel, 0, 0, Width, Height, HudIcons.Frame);
+            Picture("Frame", panel, 0, 0, Width, Height, HudIcons.Frame);
             stateIcon = Picture("State icon", panel, 26, 23, 66, 57, HudIcons.Downed);
             title = Text("Title", 104, 17, 348, 43, 32, Gold, true);
             subtitle = Text("Context", 105, 57, 345, 22, 16, Parchment);
@@ -205,12 +205,12 @@ namespace GetUpUCoward
             Image darken = template.Find("darken")?.GetComponent<Image>();
             if(darken != null) CopyAppearance(darken, Solid(Rect("Shadow", meter, -4, -4, width + 8, height + 8), darken.color));
             Image border = template.Find("border")?.GetComponent<Image>();
-            Image nativeBorder = Solid(Rect("Border", meter, -2, -2, width + 4, height + 4), new Color(0.06f, 0.06f, 0.06f, 0.48f));
-            if(border != null) CopyAppearance(border, nativeBorder);
+            Image borderImage = Solid(Rect("Border", meter, -2, -2, width + 4, height + 4), new Color(0.06f, 0.06f, 0.06f, 0.48f));
+            if(border != null) CopyAppearance(border, borderImage);
             RectTransform track = Rect("Track", meter, 0, 0, width, height);
-            Image nativeTrack = Solid(track, new Color(0f, 0f, 0f, 0.484f));
+            Image trackImage = Solid(track, new Color(0f, 0f, 0f, 0.484f));
             Image background = template.Find("bkg")?.GetComponent<Image>();
-            if(background != null) CopyAppearance(background, nativeTrack);
+            if(background != null) CopyAppearance(background, trackImage);
             RectTransform fillRect = Rect("Fill", track, 0, 0, width, height);
             fillRect.anchorMin = Vector2.zero;
             fillRect.anchorMax = Vector2.one;
