@@ -88,11 +88,11 @@ namespace GetUpUCoward.Core {
         /// </summary>
         public bool Restore(string data, double reviveDuration) {
             if (Phase != SessionPhase.Alive || string.IsNullOrEmpty(data)) return false;
-            string[] p = data.Split('|');
-            if (p.Length != 2 || !double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double d)
-                || !double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double r) || !FinitePositive(d)
-                || double.IsNaN(r) || double.IsInfinity(r) || r < 0 || r > d || !FinitePositive(reviveDuration)) return false;
-            Enter(d, reviveDuration); Remaining = r; return true;
+            string[] parts = data.Split('|');
+            if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double duration)
+                || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double remaining) || !FinitePositive(duration)
+                || double.IsNaN(remaining) || double.IsInfinity(remaining) || remaining < 0 || remaining > duration || !FinitePositive(reviveDuration)) return false;
+            Enter(duration, reviveDuration); Remaining = remaining; return true;
         }
 
         private void CancelRescue() { Rescuer = 0; ReviveElapsed = 0; lastHeartbeat = 0; }
