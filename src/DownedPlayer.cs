@@ -70,7 +70,7 @@ namespace GetUpUCoward
         {
             // Only the owning client can enter the downed state, and only once per life; a refused
             // session entry leaves everything untouched.
-            if(!Owns || Player.IsDead() || FinalDeath || !Session.Enter(Plugin.Bleedout.Value, Plugin.ReviveTime.Value, null)) return;
+            if(!Owns || Player.IsDead() || FinalDeath || !Session.Enter(Plugin.Bleedout.Value, Plugin.ReviveTime.Value)) return;
             // Marking restored stops Update from later loading a saved state over this new one.
             restored = true;
             ApplyDownedSettings();
@@ -89,8 +89,7 @@ namespace GetUpUCoward
             if(Owns && !restored)
             {
                 restored = true;
-                string data;
-                if(Player.m_customData.TryGetValue(SaveKey, out data))
+                if(Player.m_customData.TryGetValue(SaveKey, out string data))
                 {
                     if(Session.Restore(data, Plugin.ReviveTime.Value))
                     {

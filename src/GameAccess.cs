@@ -54,7 +54,7 @@ internal static class GameAccess
         AccessTools.MethodDelegate<ShowHandsDelegate>(
             AccessTools.Method(typeof(Humanoid), nameof(Humanoid.ShowHandItems)));
 
-    internal static void CheckDeath(Character player) => CheckDeathCall(player);
+    internal static void CheckDeath(Character character) => CheckDeathCall(character);
     /// <summary>
     /// Input counts only when the game itself accepts input and no radial menu is open.
     /// </summary>
